@@ -8,6 +8,9 @@ using Il2CppHurricaneVR.Framework.Core;
 using Il2CppHurricaneVR.Framework.Core.Grabbers;
 using Il2CppActiveRagdoll;
 
+[assembly: MelonInfo(typeof(ThrowAssist.ThrowAssistMod), "BetterThrowing", "1.9.1", "ThrowAssist")]
+[assembly: MelonGame]
+
 namespace ThrowAssist
 {
     /// <summary>
