@@ -108,7 +108,7 @@ public static class Ballistics
             return false;
 
         float lineAngle = (float)Math.Atan2(heightDiff, flatDist);
-        float maxExcess = maxExcessDeg * 3.1415927f / 180f;
+        float maxExcess = maxExcessDeg * MathF.PI / 180f;
         // The 0.1 floor gives the 1.25x growth a positive starting value.
         float speed = Math.Max(minHorizontalSpeed, 0.1f);
 

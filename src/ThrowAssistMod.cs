@@ -656,7 +656,7 @@ namespace ThrowAssist
                 MathF.Abs(Physics.gravity.y), drag, MaxFlightTime, _maxSpeed.Value, _arc.Value,
                 out float vHoriz, out float upward, out flightTime)) return false;
 
-            Vector3 dir = hRange > 1e-3f ? flat / hRange : new Vector3(0f, 0f, 1f);
+            Vector3 dir = hRange > 1e-3f ? flat / hRange : Vector3.forward;
             velocity = dir * vHoriz + Vector3.up * upward;
             return true;
         }
