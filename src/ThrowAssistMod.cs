@@ -382,7 +382,7 @@ namespace ThrowAssist
                 if (p.HandSpeed < _handThrowSpeed.Value) return false;
                 aimVelocity = p.HandVel;
             }
-            if (aimVelocity.sqrMagnitude < HandIgnoreTime) return false;
+            if (aimVelocity.sqrMagnitude < 0.25f) return false; // under 0.5 m/s there is no direction to aim
 
             // The assist block: level 1-5 carries angle, strength and minimum speed;
             // level 0 uses the manual settings.
