@@ -258,8 +258,8 @@ namespace ThrowAssist
                 HandSample s;
                 if (_hands.TryGetValue(kv.Key, out s))
                 {
-                    float dt2 = now - s.Time;
-                    if (dt2 > 1e-4f) s.Velocity = (pos - s.Pos) / dt2;
+                    float dt = now - s.Time;
+                    if (dt > 1e-4f) s.Velocity = (pos - s.Pos) / dt;
                 }
                 else _hands[kv.Key] = s = new HandSample();
                 s.Pos = pos;
@@ -470,10 +470,10 @@ namespace ThrowAssist
             if (!_bladeFirst.Value || p.Grabbable == null) return true;
             try
             {
-                string n = ItemName(p.Grabbable, p.Body.transform);
+                string name = ItemName(p.Grabbable, p.Body.transform);
                 // Only melee weapons: they are detected by name and by their melee component.
-                bool knife = n.Contains("combatknife") || (n.Contains("knife") && n.Contains("combat"));
-                bool spear = n.Contains("spear");
+                bool knife = name.Contains("combatknife") || (name.Contains("knife") && name.Contains("combat"));
+                bool spear = name.Contains("spear");
                 if (!knife && !spear) return true;
                 if (knife && !_knifeAssist.Value) return true;
 
@@ -504,7 +504,7 @@ namespace ThrowAssist
                     MaxRate = knife ? 30f : 12f,
                 });
                 if (_log.Value)
-                    LoggerInstance.Msg("[Tip] " + n + ": " + (knife ? "нож" : "копьё"));
+                    LoggerInstance.Msg("[Tip] " + name + ": " + (knife ? "нож" : "копьё"));
                 return true;
             }
             catch (Exception e)
@@ -518,17 +518,16 @@ namespace ThrowAssist
         private bool FindTip(HVRGrabbable g, Vector3 handPos, out Vector3 tipDir)
         {
             var cols = CollectColliders(g);
-            Vector3 fa = FarthestPoint(cols, handPos);
-            tipDir = fa - handPos;
+            tipDir = FarthestPoint(cols, handPos) - handPos;
             return tipDir.sqrMagnitude > 1e-4f;
         }
 
         private static string ItemName(HVRGrabbable g, Transform body)
         {
-            string s = (Norm(g.name) + "|" + Norm(body.name) + "|" + Norm(body.root.name));
+            string s = Norm(g.name) + "|" + Norm(body.name) + "|" + Norm(body.root.name);
             try
             {
-                var wrapper = g.GetComponentInChildren<Il2Cpp.MeleeWeaponWrapper>();
+                var wrapper = g.GetComponentInChildren<MeleeWeaponWrapper>();
                 if (wrapper != null && wrapper.meleeWeaponSO != null) s += "|" + Norm(wrapper.meleeWeaponSO.name);
             }
             catch { }
@@ -538,14 +537,14 @@ namespace ThrowAssist
         private static string Norm(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
-            var sb = new List<char>(s.Length);
+            var chars = new List<char>(s.Length);
             string lower = s.ToLowerInvariant();
             for (int i = 0; i < lower.Length; i++)
             {
                 char c = lower[i];
-                if (char.IsLetterOrDigit(c)) sb.Add(c);
+                if (char.IsLetterOrDigit(c)) chars.Add(c);
             }
-            return new string(sb.ToArray());
+            return new string(chars.ToArray());
         }
 
         /// <summary>
